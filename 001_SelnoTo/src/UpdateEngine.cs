@@ -355,7 +355,7 @@ namespace SelnoTo
             File.Move(part, destination);
         }
 
-        private static async Task<string> Sha256Async(string path, CancellationToken token)
+        internal static async Task<string> Sha256Async(string path, CancellationToken token)
         {
             using (var hash = SHA256.Create())
             using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))

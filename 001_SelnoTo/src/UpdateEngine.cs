@@ -72,7 +72,7 @@ namespace SelnoTo
 
             // Even when nothing changes, the version is recorded, so a repair run or a
             // pre-populated folder ends with a current state file.
-            if (missing.Count == 0 && (manifest.delete == null || manifest.delete.Count == 0))
+            if (missing.Count == 0 && (manifest.delete == null || manifest.delete.All(relative => !File.Exists(SafePath(root, relative)))))
             {
                 SaveInstalledState(manifest.version);
                 Report("Pronto para jogar", "Seu ZALNERIO esta atualizado.", 100, 0, 0);

@@ -14,9 +14,9 @@ namespace SelnoTo
             string self = typeof(Program).Assembly.Location;
             string root = Path.GetDirectoryName(self);
             int exitCode;
-            if (TakeOverStagedLauncher(self, args, out exitCode)) return exitCode;
             try
             {
+                if (TakeOverStagedLauncher(self, args, out exitCode)) return exitCode;
                 var config = JsonFile.Read<LauncherConfig>(Path.Combine(root, "launcher.json"));
                 UpdateResult result;
                 using (var engine = new UpdateEngine(root, config, new ConsoleProgress()))

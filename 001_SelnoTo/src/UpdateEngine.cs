@@ -98,7 +98,7 @@ namespace SelnoTo
                 var archive = Path.Combine(staging, "zalnerio-client-full.zip");
                 var uri = new Uri(manifestUri, package.url);
                 ValidateRemoteUri(uri.AbsoluteUri);
-                await DownloadAsync(uri, archive, package.size, delegate(long current)
+                await DownloadAsync(uri, archive, package.size, package.sha256, delegate(long current)
                 {
                     int pct = 20 + (int)(55 * current / Math.Max(1L, package.size));
                     Report("Baixando o ZALNERIO", "Pacote inicial", pct, current, package.size);
@@ -139,7 +139,7 @@ namespace SelnoTo
                     string tmp = SafePath(staging, entry.path);
                     Directory.CreateDirectory(Path.GetDirectoryName(tmp));
                     var uri = ResolveFileUri(manifestUri, manifest.baseUrl, entry);
-                    await DownloadAsync(uri, tmp, entry.size, delegate(long current)
+                    await DownloadAsync(uri, tmp, entry.size, entry.sha256, delegate(long current)
                     {
                         long done = bytesDone + current;
                         // The download phase spans 20–85%. For example, with 200 total bytes, 100
@@ -307,10 +307,13 @@ namespace SelnoTo
             return ValidateRemoteUri(uri.AbsoluteUri);
         }
 
-        private async Task DownloadAsync(Uri uri, string destination, long expectedSize, Action<long> changed, CancellationToken token)
+        private async Task DownloadAsync(Uri uri, string destination, long expectedSize, string expectedSha256, Action<long> changed, CancellationToken token)
         {
             string part = destination + ".part";
-            long existing = File.Exists(part) ? new FileInfo(part).Length : 0;
+            // The expected hash is kept beside the partial data. Data fetched for another version
+            // of the file is neither resumed nor promoted, and the download starts over.
+            string partHash = part + ".sha256";
+            long existing = File.Exists(part) && File.Exists(partHash) && string.Equals(File.ReadAllText(partHash), expectedSha256, StringComparison.OrdinalIgnoreCase) ? new FileInfo(part).Length : 0;
             // A partial file larger than expected cannot be a prefix of the right content, so it
             // is restarted.
             if (existing > expectedSize) { File.Delete(part); existing = 0; }
@@ -323,6 +326,7 @@ namespace SelnoTo
                 changed(existing);
                 return;
             }
+            File.WriteAllText(partHash, expectedSha256);
             using (var request = new HttpRequestMessage(HttpMethod.Get, uri))
             {
                 // Resumes from the byte after the partial data already on disk.

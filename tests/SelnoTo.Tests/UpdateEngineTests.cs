@@ -174,9 +174,11 @@ namespace SelnoTo.Tests
         public void DownloadResumesFromItsPartFile()
         {
             Install(Manifest("1.0", "ZALNERIO.exe", "client 1"));
-            Serve(Manifest("2.0", "ZALNERIO.exe", "client 2, a longer one"));
+            var manifest = Manifest("2.0", "ZALNERIO.exe", "client 2, a longer one");
+            Serve(manifest);
             Directory.CreateDirectory(Path.Combine(install, ".zalnerio-staging"));
             File.WriteAllText(Path.Combine(install, ".zalnerio-staging", "ZALNERIO.exe.part"), "client 2,");
+            File.WriteAllText(Path.Combine(install, ".zalnerio-staging", "ZALNERIO.exe.part.sha256"), manifest.files[0].sha256);
 
             Assert.Equal(0, Run(out string output));
             Assert.Equal(new[] { "/manifest.json", "/files/ZALNERIO.exe bytes=9-" }, requests.ToArray());

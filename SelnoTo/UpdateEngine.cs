@@ -52,11 +52,11 @@ namespace SelnoTo
             var upToDate = !repair && installed != null && string.Equals(installed.version, manifest.version, StringComparison.OrdinalIgnoreCase);
 
             var missing = new List<ManifestFile>();
-            long checked_files = 0;
+            long checkedFiles = 0;
             foreach (var entry in manifest.files)
             {
                 token.ThrowIfCancellationRequested();
-                checked_files++;
+                checkedFiles++;
                 var local = SafePath(root, entry.path);
                 // The size is compared first because it is cheap. The hash is computed only when
                 // the size already matches.
@@ -67,7 +67,7 @@ namespace SelnoTo
                     current = string.Equals(hash, entry.sha256, StringComparison.OrdinalIgnoreCase);
                 }
                 if (!current) missing.Add(entry);
-                Report("Verificando", "Conferindo " + entry.path, 2 + (int)(18 * checked_files / Math.Max(1, manifest.files.Count)), 0, 0);
+                Report("Verificando", "Conferindo " + entry.path, 2 + (int)(18 * checkedFiles / Math.Max(1, manifest.files.Count)), 0, 0);
             }
 
             // Even when nothing changes, the version is recorded, so a repair run or a
@@ -335,7 +335,7 @@ namespace SelnoTo
                 {
                     // A 200 reply to a range request carries the full body, so appending would
                     // duplicate data. The partial file is discarded and rewritten.
-                    if (existing > 0 && response.StatusCode == System.Net.HttpStatusCode.OK)
+                    if (existing > 0 && response.StatusCode == HttpStatusCode.OK)
                     {
                         File.Delete(part); existing = 0;
                     }
@@ -416,7 +416,7 @@ namespace SelnoTo
             string name = Path.GetFileNameWithoutExtension(string.IsNullOrWhiteSpace(executable) ? config.clientExecutable : executable);
             // Only a process started from this install's executable blocks the update. Same-named
             // processes elsewhere, or ones whose module cannot be read, are skipped.
-            string expected = Path.GetFullPath(SafePath(root, string.IsNullOrWhiteSpace(executable) ? config.clientExecutable : executable));
+            string expected = SafePath(root, string.IsNullOrWhiteSpace(executable) ? config.clientExecutable : executable);
             foreach (Process process in Process.GetProcessesByName(name))
             {
                 using (process)

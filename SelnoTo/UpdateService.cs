@@ -1,10 +1,8 @@
 using System;
-using System.Net.Http;
-using System.Security.Cryptography;
 
 namespace SelnoTo
 {
-    /// <summary>Postęp aktualizacji.</summary>
+    /// <summary>Progress of an update.</summary>
     public sealed class UpdateProgressInfo
     {
         public string Stage   { get; set; }
@@ -18,7 +16,7 @@ namespace SelnoTo
         public long   BytesTotal { get; set; }
     }
 
-    /// <summary>Po udanej aktualizacji.</summary>
+    /// <summary>After a successful update.</summary>
     public sealed class UpdateResult
     {
         public string Version                 { get; set; }
@@ -26,7 +24,7 @@ namespace SelnoTo
         /// Counts files, not bytes.
         /// </summary>
         public int    DownloadedFiles         { get; set; }
-        /// <summary>Ustawione gdy podmieniono sam launcher (.dll) – GUI wymaga restartu.</summary>
+        /// <summary>Set when the update staged a new SelnoTo.exe; the launcher must restart to run it.</summary>
         public bool   LauncherRestartRequired { get; set; }
     }
 }
